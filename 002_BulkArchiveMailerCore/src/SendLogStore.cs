@@ -264,6 +264,11 @@ namespace BulkArchiveMailer.Core
                 if (i < n && line[i] == ',')
                 {
                     i++;
+                    // A separator at the very end starts one last, empty field (an empty Error).
+                    if (i == n)
+                    {
+                        fields.Add("");
+                    }
                 }
             }
 
