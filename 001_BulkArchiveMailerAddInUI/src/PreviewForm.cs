@@ -134,7 +134,7 @@ namespace BulkArchiveMailer.AddIn.UI
 
                 switch (item.Job.Status)
                 {
-                    case SendStatus.Failed:
+                    case SendStatus.Error:
                         row.DefaultCellStyle.BackColor = Color.MistyRose;
                         break;
                     case SendStatus.Skipped:
@@ -145,7 +145,7 @@ namespace BulkArchiveMailer.AddIn.UI
                         row.DefaultCellStyle.BackColor = Color.LightYellow;
                         break;
                     default:
-                        // Resets both colours. Failed and AlreadySent set only BackColor, so
+                        // Resets both colours. Error and AlreadySent set only BackColor, so
                         // ForeColor must come from here for those rows.
                         row.DefaultCellStyle.BackColor = grid.DefaultCellStyle.BackColor;
                         row.DefaultCellStyle.ForeColor = grid.DefaultCellStyle.ForeColor;
@@ -161,7 +161,7 @@ namespace BulkArchiveMailer.AddIn.UI
             if (rows == null) return;
             int ready = rows.Count(r => r.Job.Status == SendStatus.Ready);
             int already = rows.Count(r => r.Job.Status == SendStatus.AlreadySent);
-            int failed = rows.Count(r => r.Job.Status == SendStatus.Failed);
+            int failed = rows.Count(r => r.Job.Status == SendStatus.Error);
             int skipped = rows.Count(r => r.Job.Status == SendStatus.Skipped);
             int checkedCount = rows.Count(r => r.IsChecked);
             lblSummary.Text = string.Format(
@@ -603,7 +603,7 @@ namespace BulkArchiveMailer.AddIn.UI
             public PreviewRow(SendJob job)
             {
                 Job = job;
-                // Only Ready rows start checked. AlreadySent, Failed and Skipped rows must be
+                // Only Ready rows start checked. AlreadySent, Error and Skipped rows must be
                 // checked by hand, where allowed.
                 IsChecked = job.Status == SendStatus.Ready;
                 ResultText = "";
@@ -629,7 +629,7 @@ namespace BulkArchiveMailer.AddIn.UI
                 {
                     case SendStatus.Ready: return "Готово";
                     case SendStatus.AlreadySent: return "Уже отправлено";
-                    case SendStatus.Failed: return "Ошибка";
+                    case SendStatus.Error: return "Ошибка";
                     case SendStatus.Skipped: return "Пропущено";
                     default: return status.ToString();
                 }
