@@ -9,7 +9,7 @@ namespace BulkArchiveMailer.AddIn
 {
     /// <summary>
     /// The class Outlook loads as a COM add-in. It keeps the Application that OnConnection hands
-    /// it and puts one button on the main window's ribbon, which opens the preview.
+    /// it and puts two buttons on the main window's ribbon: one opens the preview, the other the settings.
     /// </summary>
     [ComVisible(true)]
     [Guid("f3cb9074-c7f6-4bca-a8e2-a169b3d3ffb5")]
@@ -23,6 +23,7 @@ namespace BulkArchiveMailer.AddIn
             "<ribbon><tabs><tab idMso=\"TabMail\">" +
             "<group id=\"BulkArchiveMailerGroup\" label=\"BulkArchiveMailer\">" +
             "<button id=\"OpenPreviewButton\" label=\"Рассылка архивов\" onAction=\"OnOpenPreview\" />" +
+            "<button id=\"OpenSettingsButton\" label=\"Настройки\" onAction=\"OnOpenSettings\" />" +
             "</group></tab></tabs></ribbon></customUI>";
 
         private Outlook.Application outlookApplication;
@@ -59,6 +60,14 @@ namespace BulkArchiveMailer.AddIn
         public void OnOpenPreview(IRibbonControl control)
         {
             using (var form = new PreviewForm(outlookApplication))
+            {
+                form.ShowDialog();
+            }
+        }
+
+        public void OnOpenSettings(IRibbonControl control)
+        {
+            using (var form = new SettingsForm(outlookApplication))
             {
                 form.ShowDialog();
             }

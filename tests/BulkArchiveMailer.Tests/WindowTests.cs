@@ -19,22 +19,27 @@ namespace BulkArchiveMailer.Tests
 
         public WindowTests()
         {
-            AppSettingsData settings = AppSettings.Load();
-            settings.ArchiveFolder = ArchiveFolder;
-            AppSettings.Save(settings);
             Archive("user-01_ssh_access.7z");
             Archive("user-02_vpn.7z");
             Array custom = new object[0];
             addIn.OnConnection(new Outlook.ApplicationClass(), ext_ConnectMode.ext_cm_Startup, addIn, ref custom);
         }
 
-        /// <summary>
-        /// Clicks the ribbon button as Outlook does, by the callback that GetCustomUI names, while a
-        /// timer hands each open window to <paramref name="step"/> until it returns true.
-        /// </summary>
-        private void OpenPreview(Func<Form, bool> step)
+        private void SaveArchiveFolder()
         {
-            XElement button = XDocument.Parse(addIn.GetCustomUI("Microsoft.Outlook.Explorer")).Descendants().Single(e => e.Name.LocalName == "button");
+            AppSettingsData settings = AppSettings.Load();
+            settings.ArchiveFolder = ArchiveFolder;
+            AppSettings.Save(settings);
+        }
+
+        /// <summary>
+        /// Clicks the ribbon button that names <paramref name="onAction"/> in GetCustomUI, as Outlook
+        /// does, while a timer hands each open window to <paramref name="step"/> until it returns true.
+        /// </summary>
+        private void ClickRibbonButton(string onAction, Func<Form, bool> step)
+        {
+            XElement button = XDocument.Parse(addIn.GetCustomUI("Microsoft.Outlook.Explorer")).Descendants()
+                .Single(e => e.Name.LocalName == "button" && (string)e.Attribute("onAction") == onAction);
             DateTime deadline = DateTime.Now.AddSeconds(60);
             bool done = false;
             using (var timer = new Timer { Interval = 100 })
@@ -65,7 +70,8 @@ namespace BulkArchiveMailer.Tests
             string[] files = null;
             string summary = null;
 
-            OpenPreview(form =>
+            SaveArchiveFolder();
+            ClickRibbonButton("OnOpenPreview", form =>
             {
                 var grid = Field<DataGridView>(Assert.IsType<PreviewForm>(form), "grid");
                 files = grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["colFile"].Value + "|" + r.Cells["colStatus"].Value).ToArray();
@@ -78,12 +84,26 @@ namespace BulkArchiveMailer.Tests
         }
 
         [Fact]
+        public void SettingsButtonOnFirstStartSavesTheArchiveFolder()
+        {
+            ClickRibbonButton("OnOpenSettings", form =>
+            {
+                Field<TextBox>(Assert.IsType<SettingsForm>(form), "txtArchiveFolder").Text = ArchiveFolder;
+                Field<Button>(form, "btnSave").PerformClick();
+                return true;
+            });
+
+            Assert.Equal(ArchiveFolder, AppSettings.Load().ArchiveFolder);
+        }
+
+        [Fact]
         public void SettingsOpenedFromPreviewSavesGeneralFieldsAndAddedTemplate()
         {
             bool settingsOpened = false;
             string vpnStatus = null;
 
-            OpenPreview(form =>
+            SaveArchiveFolder();
+            ClickRibbonButton("OnOpenPreview", form =>
             {
                 if (form is PreviewForm && !settingsOpened)
                 {
