@@ -50,7 +50,7 @@ namespace BulkArchiveMailer.AddIn
         }
 
         /// <summary>
-        /// Only the main window (the explorer) gets the button; mail windows get no ribbon part.
+        /// Only the main window (the explorer) gets the buttons; mail windows get no ribbon part.
         /// </summary>
         public string GetCustomUI(string RibbonID)
         {
