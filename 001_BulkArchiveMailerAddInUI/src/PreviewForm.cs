@@ -273,6 +273,7 @@ namespace BulkArchiveMailer.AddIn.UI
 
             btnSend.Enabled = false;
             btnRescan.Enabled = false;
+            btnSettings.Enabled = false;
             progressSend.Minimum = 0;
             progressSend.Maximum = selected.Count;
             progressSend.Value = 0;
@@ -285,8 +286,8 @@ namespace BulkArchiveMailer.AddIn.UI
             {
                 lblProgressStatus.Text = "Обработка: " + row.Job.Email + " (" + row.Job.KindDisplay + ")...";
                 // Lets the status label repaint during this synchronous loop. It also processes
-                // queued clicks, so Send and Rescan are disabled above: a second send or a rescan
-                // replacing the row list mid-loop could otherwise run.
+                // queued clicks, so Send, Rescan and Settings are disabled above: a second send, or a
+                // rescan replacing the row list and the log mid-loop, could otherwise run.
                 Application.DoEvents();
 
                 MailSendOutcome outcome = mailSender.SendOne(row.Job, testMode);
@@ -336,6 +337,7 @@ namespace BulkArchiveMailer.AddIn.UI
 
             btnSend.Enabled = true;
             btnRescan.Enabled = true;
+            btnSettings.Enabled = true;
             lblProgressStatus.Text = "Готово.";
             UpdateSummaryLabel();
             MessageBox.Show(this,

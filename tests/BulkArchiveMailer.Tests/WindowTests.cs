@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -81,6 +82,51 @@ namespace BulkArchiveMailer.Tests
 
             Assert.Equal(new[] { "user-01_ssh_access.7z|Готово", "user-02_vpn.7z|Пропущено" }, files);
             Assert.StartsWith("Готово: 1   Уже отправлено: 0   Ошибки: 0   Пропущено: 1", summary);
+        }
+
+        [Fact]
+        public void SendFromPreviewSavesDraftAndSettingsStayShutMidRun()
+        {
+            bool sendClicked = false;
+            bool settingsOpened = false;
+
+            SaveArchiveFolder();
+            ClickRibbonButton("OnOpenPreview", form =>
+            {
+                if (form is SettingsForm)
+                {
+                    settingsOpened = true;
+                    form.Close();
+                    return false;
+                }
+                if (!(form is PreviewForm))
+                {
+                    // The confirmation, then the totals.
+                    form.DialogResult = DialogResult.Yes;
+                    return false;
+                }
+                Label status = Field<Label>(form, "lblProgressStatus");
+                if (!sendClicked)
+                {
+                    sendClicked = true;
+                    // The user clicks «Настройки...» while a mail is being handled.
+                    status.TextChanged += (s, e) =>
+                    {
+                        if (status.Text.StartsWith("Обработка"))
+                        {
+                            form.BeginInvoke((Action)(() => Field<Button>(form, "btnSettings").PerformClick()));
+                        }
+                    };
+                    form.BeginInvoke((Action)(() => Field<Button>(form, "btnSend").PerformClick()));
+                }
+                return status.Text == "Готово.";
+            });
+
+            Assert.False(settingsOpened);
+            Assert.Single(MailsIn("Drafts"));
+            SendLogEntry logged = Assert.Single(new SendLogStore(Path.Combine(ArchiveFolder, "send-log.csv")).ReadAll());
+            Assert.Equal("user-01", logged.Login);
+            Assert.Equal("Draft", logged.Status);
         }
 
         [Fact]
