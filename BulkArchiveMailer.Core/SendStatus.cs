@@ -1,5 +1,3 @@
-using System.IO.Compression;
-
 namespace BulkArchiveMailer.Core;
 
 /// <summary>
