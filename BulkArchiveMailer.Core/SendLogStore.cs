@@ -85,7 +85,7 @@ namespace BulkArchiveMailer.Core
 
                     // Columns are read by fixed position in Header order. Reordering Header would
                     // misread every existing log.
-                    var rawKind = NormalizeLegacyKind(fields[3]);
+                    var kind = NormalizeLegacyKind(fields[3]);
 
                     // The return value is ignored. An unparseable timestamp stays
                     // DateTime.MinValue and so loses every "most recent" comparison in
@@ -99,7 +99,7 @@ namespace BulkArchiveMailer.Core
                         TimestampUtc = ts,
                         Login = fields[1],
                         Email = fields[2],
-                        Kind = rawKind,         // a legacy "SshAccess"/"ConfigUpdate" value is normalized to its current "ssh_access"/"config_update" equivalent here, so older entries still match by suffix.
+                        Kind = kind,            // a legacy "SshAccess"/"ConfigUpdate" value is normalized to its current "ssh_access"/"config_update" equivalent here, so older entries still match by suffix.
                         ArchivePath = fields[4],
                         FileSha256 = fields[5],
                         Status = fields[6],
@@ -179,7 +179,7 @@ namespace BulkArchiveMailer.Core
             foreach (var entry in ReadAll())
             {
                 // Only "Sent" (any case) blocks a resend. Failed or other statuses never count.
-                if (!string.Equals(entry.Status, "Sent", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(entry.Status, SendLogStatus.Sent, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

@@ -305,7 +305,7 @@ namespace BulkArchiveMailer.AddIn.UI
                         Kind = row.Job.Kind ?? "",
                         ArchivePath = row.Job.ArchivePath ?? "",
                         FileSha256 = row.Job.FileSha256 ?? "",
-                        Status = outcome.Success ? (testMode ? "Draft" : "Sent") : "Failed",
+                        Status = outcome.Success ? (testMode ? SendLogStatus.Draft : SendLogStatus.Sent) : SendLogStatus.Failed,
                         Error = outcome.Success ? "" : outcome.ErrorMessage
                     });
                 }
