@@ -161,12 +161,12 @@ namespace BulkArchiveMailer.AddIn.UI
             if (rows == null) return;
             int ready = rows.Count(r => r.Job.Status == SendStatus.Ready);
             int already = rows.Count(r => r.Job.Status == SendStatus.AlreadySent);
-            int failed = rows.Count(r => r.Job.Status == SendStatus.Error);
+            int errors = rows.Count(r => r.Job.Status == SendStatus.Error);
             int skipped = rows.Count(r => r.Job.Status == SendStatus.Skipped);
             int checkedCount = rows.Count(r => r.IsChecked);
             lblSummary.Text = string.Format(
                 "Готово: {0}   Уже отправлено: {1}   Ошибки: {2}   Пропущено: {3}   |   Отмечено к отправке: {4}",
-                ready, already, failed, skipped, checkedCount);
+                ready, already, errors, skipped, checkedCount);
         }
 
         private void grid_DataBindingComplete(object? sender, DataGridViewBindingCompleteEventArgs e)

@@ -229,7 +229,7 @@ namespace BulkArchiveMailer.AddIn.UI
         {
             // The Tag holds the index of the template shown in the editor, and -1 (or a non-int)
             // means none. The bounds check covers a Tag left over from a longer list.
-            int index = lstTemplates.Tag is int ? (int)lstTemplates.Tag : -1;
+            int index = lstTemplates.Tag is int taggedIndex ? taggedIndex : -1;
             if (index < 0 || index >= templates.Count)
             {
                 return;
@@ -260,7 +260,7 @@ namespace BulkArchiveMailer.AddIn.UI
         {
             // The index comes from the Tag, not from SelectedIndex, so edits go to the template
             // whose fields are on screen.
-            int index = lstTemplates.Tag is int ? (int)lstTemplates.Tag : -1;
+            int index = lstTemplates.Tag is int taggedIndex ? taggedIndex : -1;
             if (index < 0 || index >= templates.Count)
             {
                 return;
